@@ -1,0 +1,33 @@
+using UnityEngine;
+using UnityEngine.UI;
+/// <summary>
+/// 屏幕适配，设计分辨率1920 * 1080 → 窗口 * 换算比
+/// 挂在Canvas下的空对象上
+/// </summary>
+public class AdaptiveScreen : MonoBehaviour {
+ 
+    /// <summary>
+    /// Starting world position, captured in Start.
+    /// </summary>
+    private Vector3 v;
+    public float SCREEN_WIDTH = 1920f;
+    public float SCREEN_HEIGHT = 1080f;
+ 
+	// Use this for initialization
+   
+	void Start () {
+        v = transform.position;
+        Debug.Log("vvvvvvvvvvvvvvvvvvvvvvvvvvvv.y = "+v.y+v.x);
+    }
+	
+	// Update is called once per frame
+	void Update () {
+        Debug.Log("Screen.height = "+ Screen.height);
+        float CurtransformY=Screen.currentResolution.height;
+ 
+        // Scales the starting y by display height / 1080 and forces x to 0. Example: a start y of
+        // 540 on a 2160-pixel display gives 1080. currentResolution is the display's resolution,
+        // not the window's.
+        transform.position = new Vector3(0,(v.y * CurtransformY / SCREEN_HEIGHT), v.z);
+    }
+}

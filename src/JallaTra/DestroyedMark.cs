@@ -1,0 +1,10 @@
+using UnityEngine;
+namespace JallaTra
+{
+	/// <summary>
+	/// Empty marker component. Only its presence on an object carries meaning.
+	/// </summary>
+	public class DestroyedMark : MonoBehaviour 
+	{
+	}
+}
