@@ -33,6 +33,7 @@ public class SubAppDataController : DataControllerBase
 
                 MSGType.meg_systemconfigdataswitch_setting_down,
                 MSGType.MSG_SubAppDataSwitch_NetChverfailed,
+                MSGType.meg_subapp_appinfodict, MSGType.meg_systemconfigdataswitch_initover,
 
         };
 

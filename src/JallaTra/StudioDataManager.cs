@@ -80,8 +80,7 @@ namespace JallaTra
         [ContextMenu("New Project")]
         public virtual void New()
         {
-
-            
+            New(Path.Combine(projectPath,projectFile));
         }
 
         /// <summary>
@@ -195,6 +194,7 @@ namespace JallaTra
         [ContextMenu("Save Project")]
         public virtual void Save()
         { 
+            Save(projectFile);
         }
 
         /// <summary>

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace JallaTra
+{
+    /// <summary>
+    /// Marks one scene object of the project. SceneObjectsManager holds the marked objects.
+    /// </summary>
+    public class ObjectData : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using UnityEngine;
+
+namespace JallaTra
+{
+    public class RoamingServiceData : MonoBehaviour
+    {
+    }
+
+    /// <summary>
+    /// Tracks the scene's roaming service objects through ComponentManager.
+    /// </summary>
+    public class RoamingServiceManager : ComponentManager<RoamingServiceData>
+    {
+    }
+}

@@ -1,0 +1,103 @@
+// Stand-in for the UniWebView plug-in: a plain web view that loads files and http URLs without drawing anything.
+using System;
+using System.Collections;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using UnityEngine;
+
+public enum UniWebViewTransitionEdge { None, Top, Left, Bottom, Right }
+
+public struct UniWebViewMessage
+{
+    public UniWebViewMessage(string rawMessage) { RawMessage = rawMessage; }
+
+    public string RawMessage { get; }
+}
+
+public class UniWebView : MonoBehaviour
+{
+    public delegate void KeyCodeReceivedDelegate(UniWebView webView, int keyCode);
+    public delegate void PageStartedDelegate(UniWebView webView, string url);
+    public delegate void OreintationChangedDelegate(UniWebView webView, ScreenOrientation orientation);
+    public delegate void PageErrorReceivedDelegate(UniWebView webView, int errorCode, string errorMessage);
+    public delegate void PageFinishedDelegate(UniWebView webView, int statusCode, string url);
+    public delegate bool ShouldCloseDelegate(UniWebView webView);
+    public delegate void MessageReceivedDelegate(UniWebView webView, UniWebViewMessage message);
+
+#pragma warning disable CS0067 // key, orientation, close and message events come from a device; this plain view never raises them
+    public event KeyCodeReceivedDelegate OnKeyCodeReceived;
+    public event PageStartedDelegate OnPageStarted;
+    public event OreintationChangedDelegate OnOreintationChanged;
+    public event PageErrorReceivedDelegate OnPageErrorReceived;
+    public event PageFinishedDelegate OnPageFinished;
+    public event ShouldCloseDelegate OnShouldClose;
+    public event MessageReceivedDelegate OnMessageReceived;
+#pragma warning restore CS0067
+
+    private static readonly HttpClient http = new HttpClient();
+
+    public Rect Frame { get; set; }
+    public string Url { get; private set; }
+    public bool Visible { get; private set; }
+    public UniWebViewTransitionEdge Edge { get; private set; }
+    public bool BackButtonEnabled { get; private set; } = true;
+    public bool ToolbarShown { get; private set; }
+    public bool ToolbarOnTop { get; private set; }
+
+    public void Load(string url, bool skipEncoding)
+    {
+        Url = url;
+        OnPageStarted?.Invoke(this, url);
+        StartCoroutine(Loading(url));
+    }
+
+    // A file path or file:// URL loads when the file can be read; an http URL when the server answers with success.
+    private IEnumerator Loading(string url)
+    {
+        if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+        {
+            var path = url.StartsWith("file://") ? new Uri(url).LocalPath : url;
+            if (File.Exists(path)) OnPageFinished?.Invoke(this, 200, url);
+            else OnPageErrorReceived?.Invoke(this, -1100, "File not found: " + path);
+            yield break;
+        }
+        var get = http.GetAsync(url);
+        while (!get.IsCompleted) yield return null;
+        if (get.Status != TaskStatus.RanToCompletion)
+        {
+            OnPageErrorReceived?.Invoke(this, -1, get.Exception?.GetBaseException().Message ?? "canceled");
+            yield break;
+        }
+        using var response = get.Result;
+        if (response.IsSuccessStatusCode) OnPageFinished?.Invoke(this, (int)response.StatusCode, url);
+        else OnPageErrorReceived?.Invoke(this, (int)response.StatusCode, response.ReasonPhrase);
+    }
+
+    public void Show(bool fade, UniWebViewTransitionEdge edge)
+    {
+        Visible = true;
+        Edge = edge;
+    }
+
+    public void Hide(bool fade)
+    {
+        Visible = false;
+    }
+
+    public void SetBackButtonEnabled(bool enabled)
+    {
+        BackButtonEnabled = enabled;
+    }
+
+    public void SetShowToolbar(bool show, bool animated, bool onTop, bool adjustInset)
+    {
+        ToolbarShown = show;
+        ToolbarOnTop = onTop;
+    }
+
+    // Nothing is cached by this plain view.
+    public void CleanCache()
+    {
+    }
+}
