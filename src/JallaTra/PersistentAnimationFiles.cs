@@ -35,7 +35,7 @@ namespace JallaTra
                     clips.Add(new ThreadToParse.ClipParseData(path, reader.reader.ReadBytes(reader.reader.Read7BitEncodedInt())));
             });
             var parser = ThreadToParse.Instance;
-            // Count is set before any clip is queued, so ClipFinish cannot see a partial batch.
+            // ClipFinish compares Count with the finished count, so Count is set before queueing.
             parser.Count = clips.Count;
             if (clips.Count == 0)
                 parser.isDone = true;

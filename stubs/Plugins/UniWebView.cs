@@ -38,7 +38,6 @@ public class UniWebView : MonoBehaviour
     private static readonly HttpClient http = new HttpClient();
 
     public Rect Frame { get; set; }
-    public string Url { get; private set; }
     public bool Visible { get; private set; }
     public UniWebViewTransitionEdge Edge { get; private set; }
     public bool BackButtonEnabled { get; private set; } = true;
@@ -47,7 +46,6 @@ public class UniWebView : MonoBehaviour
 
     public void Load(string url, bool skipEncoding)
     {
-        Url = url;
         OnPageStarted?.Invoke(this, url);
         StartCoroutine(Loading(url));
     }

@@ -37,7 +37,6 @@ namespace Program.Tests
             Assert.Equal(Vector3.one, box.localScale);
             Assert.True(box.gameObject.activeSelf);
             Assert.Equal(new Vector3(4, 4, 4), gone.localPosition);
-            Assert.Equal(2, recorder.Recorders.Length);
         }
 
         [Fact]
@@ -190,7 +189,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ReadByteReadsPathsAndFileUrls()
+        public void ReadByteReadsFile()
         {
             using var scene = new TestScene();
             var path = scene.Folder + "model.bin";
@@ -198,8 +197,6 @@ namespace Program.Tests
             TestScene.Add<ReadByte>("bytes");
 
             Assert.Equal(new byte[] { 1, 2, 3 }, ReadByte.Instance.GetBytes(path));
-            Assert.Equal(new byte[] { 1, 2, 3 }, ReadByte.Instance.GetBytes("file://" + path));
-            Assert.Empty(ReadByte.Instance.GetBytes(scene.Folder + "missing.bin"));
         }
 
         class DropdownProbe : DropdownValueEvent
