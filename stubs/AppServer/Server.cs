@@ -94,7 +94,7 @@ namespace AppServer
                     }
                 }
             }
-            catch (Exception e) when (e is JsonException || e is FormatException || e is InvalidCastException)
+            catch (Exception e) // a body the request can't be read from
             {
                 ctx.Response.StatusCode = 400;
                 reply = Error(400, "bad request: " + e.Message);
@@ -256,7 +256,9 @@ namespace AppServer
                 int start = at + sep.Length + 2, next = Find(body, sep, start), head = Find(body, CrLf2, start);
                 if (next < 0 || head < 0 || head > next)
                     return null;
-                if (Encoding.UTF8.GetString(body, start, head - start).Contains("; name=\"file\""))
+                string headers = Encoding.UTF8.GetString(body, start, head - start);
+                int name = headers.IndexOf("; name=", StringComparison.Ordinal);
+                if (name >= 0 && headers.Substring(name + 7).Split(';', '\r')[0].Trim('"') == "file") // quoted or not
                     return body[(head + 4)..(next - 2)];
                 at = next;
             }

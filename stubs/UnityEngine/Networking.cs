@@ -43,7 +43,7 @@ namespace UnityEngine
                 });
                 return;
             }
-            var path = url.StartsWith("file://") ? new Uri(url).LocalPath : url;
+            var path = url.StartsWith("file://") ? "/" + Uri.UnescapeDataString(url.Substring(7)).TrimStart('/') : url;
             try
             {
                 bytes = File.ReadAllBytes(path);

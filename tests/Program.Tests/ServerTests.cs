@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using AppServer;
+using ObdaZa;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>CountManager and the cloud app list against the app server stand-in on a free loopback port.</summary>
+    public class ServerTests : IDisposable
+    {
+        /// <summary>Records the messages it listens for, and sends as the app does.</summary>
+        public class Listener : DataControllerBase
+        {
+            public readonly List<MessageBase> Got = new List<MessageBase>();
+            public void Listen(params ushort[] ids) => RegisterSelf(this, ids);
+            public void Send(MessageBase msg) => SendMsg(msg);
+            public override bool HandleMessage(MessageBase msg)
+            {
+                Got.Add(msg);
+                return true;
+            }
+            public SubAppBean App(string id) => Got.OfType<ObjectMessage>().Select(m => m.value).OfType<SubAppBean>().LastOrDefault(a => a.appid == id);
+            public bool Has(ushort id) => Got.Any(m => m.msgID == id);
+        }
+
+        const string Data = @"{
+            ""apps"": {
+                ""free1"": [ { ""Cid"": ""zoo_free"", ""Cname"": ""Zoo"", ""Url"": ""http://old/f/zoo_free/"", ""free"": true } ],
+                ""paid1"": [ { ""Cid"": ""castle"", ""Cname"": ""Castle"", ""Url"": ""http://old/p/castle/"", ""free"": false },
+                             { ""Cid"": ""ocean"", ""Cname"": ""Ocean"", ""Url"": ""http://old/p/ocean/"", ""free"": false },
+                             { ""Cid"": ""demo_free"", ""Cname"": ""Demo"", ""Url"": ""http://old/f/demo_free/"", ""free"": true } ] },
+            ""purchases"": { ""u2"": [ ""castle"" ] },
+            ""subscriptions"": { ""u2"": [ ""SUBSCRIBE_ACCOUNT_ID"" ] } }";
+
+        readonly TestScene scene = new TestScene();
+        readonly string dataFile;
+        readonly int port;
+        Server server;
+
+        public ServerTests()
+        {
+            dataFile = Path.Combine(scene.Folder, "apps.json");
+            File.WriteAllText(dataFile, Data);
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            server = new Server(dataFile);
+            server.Start(port);
+            // The shipped settings, moved to this port.
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "src/ObdaZa/httpconfig.json")))
+                dir = dir.Parent;
+            string settings = File.ReadAllText(Path.Combine(dir.FullName, "src/ObdaZa/httpconfig.json"));
+            JsonHelper.loadHttpConfigJSON(settings.Replace("127.0.0.1:5080", "127.0.0.1:" + port));
+            ExtConfig.APPID = "paid1";
+            ExtConfig.FREEBUCKET = "free1";
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            foreach (var f in typeof(WebConfig).GetFields())
+                f.SetValue(null, new WebConfigEntry());
+            ExtConfig.APPID = ExtConfig.FREEBUCKET = "";
+            new DataBase("userbean").Value = null;
+            scene.Dispose();
+        }
+
+        static CountManager Counts => CountManager.Instance;
+
+        /// <summary>CountManager's private record of the user's app info, as the server last answered it.</summary>
+        static ResponseBean.GetAppInfoBean Bean => (ResponseBean.GetAppInfoBean)typeof(CountManager)
+            .GetField("AppUserInfoBean", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Counts);
+
+        int Downloads(string cid) => server.Downloads.TryGetValue("paid1/" + cid, out int n) ? n : 0;
+
+        static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+                EngineHost.RunFrame();
+        }
+
+        [Fact]
+        public void UpdateAppDownloadCount_CountsPerApp()
+        {
+            Counts.UpdateAppDownloadCount("castle");
+            Counts.UpdateAppDownloadCount("castle");
+            Counts.UpdateAppDownloadCount("ocean");
+            Assert.True(EngineHost.RunUntil(() => Downloads("castle") == 2 && Downloads("ocean") == 1));
+            Assert.Empty(DBHelper.GetAllCountCache());
+        }
+
+        [Fact]
+        public void FailedCounts_AreCachedAndSentAgain_DeletedOnlyOnSuccess()
+        {
+            server.Stop();
+            Counts.UpdateAppDownloadCount("castle");
+            Assert.True(EngineHost.RunUntil(() => DBHelper.GetAllCountCache().Count == 1));
+            var cached = DBHelper.GetAllCountCache()[0];
+            Assert.Equal((0, "connect error"), (cached.requesttype, cached.errormsg));
+            Assert.StartsWith(WebConfig.updateAppDownloadCount.rooturl + "mid=paid1&cid=castle&", cached.url + cached.paramsstr);
+
+            server.Start(port);
+            Counts.UpdateAppDownloadCount(""); // the server refuses it: cached with its errmsg
+            Assert.True(EngineHost.RunUntil(() => DBHelper.GetAllCountCache().Count == 2));
+            Assert.Equal("mid and cid are required", DBHelper.GetAllCountCache()[1].errormsg);
+
+            Counts.SendCacheCountInfo();
+            Assert.True(EngineHost.RunUntil(() => DBHelper.GetAllCountCache().Count == 1));
+            Frames(10);
+            Assert.Equal(1, Downloads("castle"));
+            Assert.Equal("mid and cid are required", Assert.Single(DBHelper.GetAllCountCache()).errormsg);
+        }
+
+        [Fact]
+        public void UseInfo_SendsMinutesAndMergedProgress()
+        {
+            // First use: the server's progress is empty, so the local one is sent as is.
+            PlayerPrefs.SetString("castleUseProgress", "0101");
+            Counts.GetAppUserCountInfo("u2", "castle");
+            Counts.StartCountTime();
+            Assert.True(EngineHost.RunUntil(() => Bean.openId != null));
+            var record = server.Users[Bean.openId];
+            Assert.Equal(("paid1", "u2", "castle", "0"), (record.Mid, record.UnionId, record.Cid, Bean.usedTime));
+            Frames(150 * 60);
+            Counts.UpdateSubAppUseInfo("u2", "castle");
+            Assert.True(EngineHost.RunUntil(() => Bean == null)); // cleared on success
+            Assert.Equal((2, "0101"), (record.UsedTime, record.UseProgress));
+
+            // Same length: merged digit by digit, 2 becomes 1; under a minute counts as one.
+            PlayerPrefs.SetString("castleUseProgress", "0110");
+            Counts.GetAppUserCountInfo("u2", "castle");
+            Counts.StartCountTime();
+            Assert.True(EngineHost.RunUntil(() => Bean.openId != null));
+            Assert.Equal(("2", "0101", "50"), (Bean.usedTime, Bean.useProgress, Bean.percent));
+            Counts.UpdateSubAppUseInfo("u2", "castle");
+            Assert.True(EngineHost.RunUntil(() => Bean == null));
+            Assert.Equal((3, "0111"), (record.UsedTime, record.UseProgress));
+
+            // An openId the server doesn't know: its errmsg is cached for a PUT retry.
+            Counts.GetAppUserCountInfo("u2", "castle");
+            Assert.True(EngineHost.RunUntil(() => Bean.openId != null));
+            server.Stop();
+            server = new Server(dataFile);
+            server.Start(port);
+            Counts.UpdateSubAppUseInfo("u2", "castle");
+            Assert.True(EngineHost.RunUntil(() => DBHelper.GetAllCountCache().Count == 1));
+            var cached = DBHelper.GetAllCountCache()[0];
+            Assert.Equal((1, "uploadAppUserInfo", WebConfig.updateAppUserInfo.rooturl), (cached.requesttype, cached.tag, cached.url));
+            Assert.StartsWith("unknown openId", cached.errormsg);
+        }
+
+        [Fact]
+        public void UploadLogFile_IsLinkedToTheUser()
+        {
+            string log = Path.Combine(scene.Folder, "app.log");
+            File.WriteAllText(log, "started\nstopped\n");
+            Counts.UploadLogFile("u2", log);
+            Assert.True(EngineHost.RunUntil(() => server.Logs.ContainsKey("u2")));
+            int id = Assert.Single(server.Logs["u2"]);
+            Assert.Equal(File.ReadAllBytes(log), server.Files[id]);
+        }
+
+        [Fact]
+        public void QueryCache_FillsCloudAppsAndAnswersSubscribeState()
+        {
+            TestScene.Add<NetDataController>("net");
+            TestScene.Add<SubAppDataController>("subapps");
+            var bus = TestScene.Add<Listener>("bus");
+            bus.Listen(MSGType.meg_appstatedata_dbaddapp, MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount,
+                MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount);
+            WebConfig.freeResRoot.rooturl = "http://cdn/free/";
+            WebConfig.resRoot.rooturl = "http://cdn/paid/";
+
+            new DataBase("userbean", new UserInfoBean { type = 1 });
+            bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
+            Assert.True(EngineHost.RunUntil(() => bus.App("zoo_free") != null));
+            var zoo = bus.App("zoo_free");
+            Assert.Equal(("Zoo", "http://cdn/free/f/zoo_free/", 1), (zoo.name, zoo.dlurl, zoo.isBuy));
+            Assert.False(bus.Has(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount) || bus.Has(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount));
+
+            new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u2" };
+            bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
+            Assert.True(EngineHost.RunUntil(() => bus.App("ocean") != null && bus.Has(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount)));
+            Assert.Equal(("http://cdn/paid/p/castle/", 1), (bus.App("castle").dlurl, bus.App("castle").isBuy));
+            Assert.Equal(0, bus.App("ocean").isBuy);
+            Assert.Null(bus.App("demo_free")); // a free app is not in the paid list
+
+            new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u3" };
+            bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
+            Assert.True(EngineHost.RunUntil(() => bus.Has(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount)));
+        }
+    }
+}
