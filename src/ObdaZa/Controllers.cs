@@ -121,14 +121,14 @@ namespace ObdaZa {
     private IEnumerator Run(DownResTask task, UnityWebRequest request) {
       using (request) {
         request.SendWebRequest();
-        while (!request.isDone) {
+        do {
           task.progress = request.downloadProgress;
           SendMsg(new ObjectMessage(MSGType.meg_downloadmanager_taskupdate, task));
           yield return null;
           if (task.request != request) {
             yield break;
           }
-        }
+        } while (!request.isDone);
         task.request = null;
         tasks.Remove(task);
         if (request.isNetworkError || !string.IsNullOrEmpty(request.error)) {

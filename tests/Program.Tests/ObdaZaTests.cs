@@ -310,10 +310,13 @@ namespace Program.Tests
 
         static UserInfoBean User => (UserInfoBean)new DataBase("userbean").Value;
 
+        static void StoreUser(string lasttime) =>
+            DBHelper.CreateUserinfo(new UserInfoBean { unionid = "u1", refreshtoken = "r", lasttime = lasttime, type = (int)LoginType.WxLogin });
+
         static Probe WxUser(string lasttime)
         {
             if (lasttime != null)
-                DBHelper.CreateUserinfo(new UserInfoBean { unionid = "u1", refreshtoken = "r", lasttime = lasttime, type = (int)LoginType.WxLogin });
+                StoreUser(lasttime);
             TestScene.Add<WXUserDataController>("wx");
             var bus = TestScene.Add<Probe>("probe");
             bus.Msg(MSG_UserInfo_Init);
@@ -328,7 +331,7 @@ namespace Program.Tests
             Assert.Empty(bus.Of(MSG_Guide_InitUser));
             foreach (var (lasttime, expired) in new[] { (SecondsAgo(60), 0), (SecondsAgo(ExtConfig.TOKEN_EXPIRED_TIME), 1), ("never", 1) })
             {
-                DBHelper.CreateUserinfo(new UserInfoBean { unionid = "u1", refreshtoken = "r", lasttime = lasttime, type = (int)LoginType.WxLogin });
+                StoreUser(lasttime);
                 bus.Msg(MSG_UserInfo_Init);
                 Assert.Same(User, bus.Of(MSG_Guide_InitUser).Last());
                 Assert.Equal(("u1", "r", expired, 1), (User.unionid, User.refreshtoken, User.tokenexpired, User.isonlywifi));
@@ -406,7 +409,7 @@ namespace Program.Tests
             Assert.True(EngineHost.RunUntil(() => task.isDone));
             Assert.Equal(Body, File.ReadAllBytes(task.savepath));
             var updates = bus.Of(meg_asynloadmanager_stream_updata);
-            Assert.True(updates.Count >= 2 && updates.All(u => u == task) && task.progress == 1, updates.Count + " " + task.progress);
+            Assert.True(updates.Count >= 2 && updates.All(u => u == task) && task.progress == 1);
         }
 
         [Fact]
