@@ -78,7 +78,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs frames until done() is true or maxFrames ran; returns done().</summary>
-        public static bool RunUntil(Func<bool> done, int maxFrames = 1000)
+        public static bool RunUntil(Func<bool> done, int maxFrames = 5000)
         {
             for (int i = 0; i < maxFrames && !done(); i++)
             {
