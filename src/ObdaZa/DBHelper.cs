@@ -18,6 +18,7 @@ namespace ObdaZa {
     private const string PacketCols = "packetid, packetname, scenetemplate, packeticonpath, maxver, minver, url, tags";
     private const string AppCols = "appid, name, dlurl, type, isBuy, releaseid, releasedate, authorname, sizeinfo, DownSize, previewImageUrls, version, intruduction, tags";
     private const string UserCols = "unionid, username, headimgurl, Country, Sex, Province, Privilege, refreshtoken, lasttime, tokenexpired, type, isonlywifi, lastuser";
+    private const string CountCols = "tag, url, paramsstr, requesttype, errormsg";
 
     private static SqliteConnection Open() {
       SqliteConnection conn = new SqliteConnection("Data Source=" + Path.Combine(Application.persistentDataPath, "app.db") + ";Pooling=False");
@@ -149,8 +150,7 @@ namespace ObdaZa {
 
     /// <summary>A cached request replaces an earlier one with the same tag.</summary>
     public static void SaveCountCache(CountBean cb) {
-      Exec("INSERT OR REPLACE INTO countcache(tag, url, paramsstr, requesttype, errormsg) VALUES($0, $1, $2, $3, $4)",
-        cb.tag, cb.url, cb.paramsstr, cb.requesttype, cb.errormsg);
+      Exec(Insert("countcache", CountCols), cb.tag, cb.url, cb.paramsstr, cb.requesttype, cb.errormsg);
     }
 
     public static void DelCountCache(CountBean cb) {
@@ -159,7 +159,7 @@ namespace ObdaZa {
 
     public static List<CountBean> GetAllCountCache() {
       List<CountBean> list = new List<CountBean>();
-      foreach (object[] r in Query("SELECT tag, url, paramsstr, requesttype, errormsg FROM countcache ORDER BY rowid")) {
+      foreach (object[] r in Query("SELECT " + CountCols + " FROM countcache ORDER BY rowid")) {
         list.Add(new CountBean { tag = (string)r[0], url = (string)r[1], paramsstr = (string)r[2], requesttype = Convert.ToInt32(r[3]), errormsg = (string)r[4] });
       }
       return list;
