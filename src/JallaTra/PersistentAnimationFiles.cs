@@ -11,13 +11,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            var animations = AnimationManager.Instance.Animations;
-            PersistentData.Write(path, writer =>
-            {
-                writer.Write(animations.Length);
-                foreach (var animation in animations)
-                    writer.Write(animation);
-            });
+            PersistentData.WriteStrings(path, AnimationManager.Instance.Animations);
         }
 
         /// <summary>

@@ -21,6 +21,19 @@ namespace JallaTra
                 write(writer);
         }
 
+        /// <summary>
+        /// Writes a file that holds one list of strings.
+        /// </summary>
+        public static void WriteStrings(string path, string[] values)
+        {
+            Write(path, writer =>
+            {
+                writer.Write(values.Length);
+                foreach (var value in values)
+                    writer.Write(value);
+            });
+        }
+
         public static void Read(string path, Action<ES2Reader> read)
         {
             using (var stream = File.OpenRead(path))

@@ -7,13 +7,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            var keys = ProjectFilesManager.Instance.ProjectFiles;
-            PersistentData.Write(path, writer =>
-            {
-                writer.Write(keys.Length);
-                foreach (var key in keys)
-                    writer.Write(key);
-            });
+            PersistentData.WriteStrings(path, ProjectFilesManager.Instance.ProjectFiles);
         }
 
         /// <summary>
