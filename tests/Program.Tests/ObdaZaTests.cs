@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using ObdaZa;
 using UnityEngine;
@@ -37,7 +36,7 @@ namespace Program.Tests
         static readonly Lazy<string> Server = new Lazy<string>(() =>
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add(LoopbackUrl());
+            listener.Prefixes.Add(TestScene.LoopbackUrl());
             listener.Start();
             Task.Run(async () =>
             {
@@ -56,15 +55,6 @@ namespace Program.Tests
             });
             return listener.Prefixes.First();
         });
-
-        static string LoopbackUrl()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return "http://" + IPAddress.Loopback + ":" + port + "/";
-        }
 
         static object Ask(Probe bus, ushort id, string key)
         {
@@ -243,7 +233,7 @@ namespace Program.Tests
         public void SubApp_StateMessages_Stored()
         {
             using var scene = new TestScene();
-            WebConfig.updateAppDownloadCount = new WebConfigEntry { rooturl = LoopbackUrl() + "?" };
+            WebConfig.updateAppDownloadCount = new WebConfigEntry { rooturl = TestScene.LoopbackUrl() + "?" };
             var bus = SubApps(0, "x", "y");
             bus.Obj(meg_packetdata_bought, new OrderBase { CreatorID = "x" });
             Assert.Equal(St(SubAppState.downloading), StoredState("x"));
@@ -432,7 +422,7 @@ namespace Program.Tests
         public void Download_ErrorsMapByTaskType()
         {
             using var scene = new TestScene();
-            var bus = Downloads(scene.Folder, (LoopbackUrl(), TaskType.WWWDownTask),
+            var bus = Downloads(scene.Folder, (TestScene.LoopbackUrl(), TaskType.WWWDownTask),
                 (Server.Value + "missing", TaskType.HttpDownTask), (Server.Value + "missing", TaskType.StreamDataTask));
             var tasks = Tasks(bus);
             Assert.True(EngineHost.RunUntil(() => bus.Of(meg_downloadmanager_taskerror).Count == 3));

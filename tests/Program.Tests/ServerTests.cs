@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using AppServer;
 using ObdaZa;
@@ -15,21 +13,6 @@ namespace Program.Tests
     /// <summary>CountManager and the cloud app list against the app server stand-in on a free loopback port.</summary>
     public class ServerTests : IDisposable
     {
-        /// <summary>Records the messages it listens for, and sends as the app does.</summary>
-        public class Listener : DataControllerBase
-        {
-            public readonly List<MessageBase> Got = new List<MessageBase>();
-            public void Listen(params ushort[] ids) => RegisterSelf(this, ids);
-            public void Send(MessageBase msg) => SendMsg(msg);
-            public override bool HandleMessage(MessageBase msg)
-            {
-                Got.Add(msg);
-                return true;
-            }
-            public SubAppBean App(string id) => Got.OfType<ObjectMessage>().Select(m => m.value).OfType<SubAppBean>().LastOrDefault(a => a.appid == id);
-            public bool Has(ushort id) => Got.Any(m => m.msgID == id);
-        }
-
         const string Data = @"{
             ""apps"": {
                 ""free1"": [ { ""Cid"": ""zoo_free"", ""Cname"": ""Zoo"", ""Url"": ""http://old/f/zoo_free/"", ""free"": true } ],
@@ -48,10 +31,7 @@ namespace Program.Tests
         {
             dataFile = Path.Combine(scene.Folder, "apps.json");
             File.WriteAllText(dataFile, Data);
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            port = new Uri(TestScene.LoopbackUrl()).Port;
             server = new Server(dataFile);
             server.Start(port);
             // The shipped settings, moved to this port.
@@ -81,6 +61,10 @@ namespace Program.Tests
             .GetField("AppUserInfoBean", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Counts);
 
         int Downloads(string cid) => server.Downloads.TryGetValue("paid1/" + cid, out int n) ? n : 0;
+
+        /// <summary>The app as the sub-app controller last announced it.</summary>
+        static SubAppBean App(ObdaZaTests.Probe bus, string id) =>
+            bus.Of(MSGType.meg_appstatedata_dbaddapp).OfType<SubAppBean>().LastOrDefault(a => a.appid == id);
 
         static void Frames(int n)
         {
@@ -174,29 +158,27 @@ namespace Program.Tests
         {
             TestScene.Add<NetDataController>("net");
             TestScene.Add<SubAppDataController>("subapps");
-            var bus = TestScene.Add<Listener>("bus");
-            bus.Listen(MSGType.meg_appstatedata_dbaddapp, MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount,
-                MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount);
+            var bus = TestScene.Add<ObdaZaTests.Probe>("bus");
             WebConfig.freeResRoot.rooturl = "http://cdn/free/";
             WebConfig.resRoot.rooturl = "http://cdn/paid/";
 
             new DataBase("userbean", new UserInfoBean { type = 1 });
             bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
-            Assert.True(EngineHost.RunUntil(() => bus.App("zoo_free") != null));
-            var zoo = bus.App("zoo_free");
+            Assert.True(EngineHost.RunUntil(() => App(bus, "zoo_free") != null));
+            var zoo = App(bus, "zoo_free");
             Assert.Equal(("Zoo", "http://cdn/free/f/zoo_free/", 1), (zoo.name, zoo.dlurl, zoo.isBuy));
-            Assert.False(bus.Has(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount) || bus.Has(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount));
+            Assert.False(bus.Of(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount).Any() || bus.Of(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount).Any());
 
             new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u2" };
             bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
-            Assert.True(EngineHost.RunUntil(() => bus.App("ocean") != null && bus.Has(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount)));
-            Assert.Equal(("http://cdn/paid/p/castle/", 1), (bus.App("castle").dlurl, bus.App("castle").isBuy));
-            Assert.Equal(0, bus.App("ocean").isBuy);
-            Assert.Null(bus.App("demo_free")); // a free app is not in the paid list
+            Assert.True(EngineHost.RunUntil(() => App(bus, "ocean") != null && bus.Of(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount).Any()));
+            Assert.Equal(("http://cdn/paid/p/castle/", 1), (App(bus, "castle").dlurl, App(bus, "castle").isBuy));
+            Assert.Equal(0, App(bus, "ocean").isBuy);
+            Assert.Null(App(bus, "demo_free")); // a free app is not in the paid list
 
             new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u3" };
             bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
-            Assert.True(EngineHost.RunUntil(() => bus.Has(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount)));
+            Assert.True(EngineHost.RunUntil(() => bus.Of(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount).Any()));
         }
     }
 }
