@@ -1,7 +1,6 @@
 // Stand-in for the UniWebView plug-in: a plain web view that loads files and http URLs without drawing anything.
 using System;
 using System.Collections;
-using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -55,9 +54,12 @@ public class UniWebView : MonoBehaviour
     {
         if (!url.StartsWith("http://") && !url.StartsWith("https://"))
         {
-            var path = url.StartsWith("file://") ? new Uri(url).LocalPath : url;
-            if (File.Exists(path)) OnPageFinished?.Invoke(this, 200, url);
-            else OnPageErrorReceived?.Invoke(this, -1100, "File not found: " + path);
+            // The engine's WWW reads file paths and file:// URLs by one rule.
+            using (var file = new WWW(url))
+            {
+                if (file.error == null) OnPageFinished?.Invoke(this, 200, url);
+                else OnPageErrorReceived?.Invoke(this, -1100, file.error);
+            }
             yield break;
         }
         var get = http.GetAsync(url);
