@@ -1,17 +1,9 @@
-// Stand-in for the Reporter log viewer: keeps the log lines it receives and draws nothing.
-using System.Collections.Generic;
+// Stand-in for the Reporter log viewer: counts its draws and draws nothing.
 using UnityEngine;
 
 public class Reporter : MonoBehaviour
 {
-    public readonly List<string> Logs = new List<string>();
-
     public int DrawCount { get; private set; }
-
-    public void AddLog(string line)
-    {
-        Logs.Add(line);
-    }
 
     public void OnGUIDraw()
     {

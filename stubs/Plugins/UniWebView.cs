@@ -1,4 +1,6 @@
 // Stand-in for the UniWebView plug-in: a plain web view that loads files and http URLs without drawing anything.
+// A "uniwebview://" URL is a page's message, as in the plug-in. Key codes, orientation changes and the close
+// request come from the device: the host raises them with RaiseKeyCode, RaiseOrientationChanged and RaiseShouldClose.
 using System;
 using System.Collections;
 using System.Net.Http;
@@ -24,7 +26,6 @@ public class UniWebView : MonoBehaviour
     public delegate bool ShouldCloseDelegate(UniWebView webView);
     public delegate void MessageReceivedDelegate(UniWebView webView, UniWebViewMessage message);
 
-#pragma warning disable CS0067 // key, orientation, close and message events come from a device; this plain view never raises them
     public event KeyCodeReceivedDelegate OnKeyCodeReceived;
     public event PageStartedDelegate OnPageStarted;
     public event OreintationChangedDelegate OnOreintationChanged;
@@ -32,7 +33,6 @@ public class UniWebView : MonoBehaviour
     public event PageFinishedDelegate OnPageFinished;
     public event ShouldCloseDelegate OnShouldClose;
     public event MessageReceivedDelegate OnMessageReceived;
-#pragma warning restore CS0067
 
     private static readonly HttpClient http = new HttpClient();
 
@@ -45,6 +45,11 @@ public class UniWebView : MonoBehaviour
 
     public void Load(string url, bool skipEncoding)
     {
+        if (url.StartsWith("uniwebview://"))
+        {
+            OnMessageReceived?.Invoke(this, new UniWebViewMessage(url));
+            return;
+        }
         OnPageStarted?.Invoke(this, url);
         StartCoroutine(Loading(url));
     }
@@ -73,6 +78,13 @@ public class UniWebView : MonoBehaviour
         if (response.IsSuccessStatusCode) OnPageFinished?.Invoke(this, (int)response.StatusCode, url);
         else OnPageErrorReceived?.Invoke(this, (int)response.StatusCode, response.ReasonPhrase);
     }
+
+    public void RaiseKeyCode(int keyCode) => OnKeyCodeReceived?.Invoke(this, keyCode);
+
+    public void RaiseOrientationChanged(ScreenOrientation orientation) => OnOreintationChanged?.Invoke(this, orientation);
+
+    // True when the view may close.
+    public bool RaiseShouldClose() => OnShouldClose?.Invoke(this) ?? true;
 
     public void Show(bool fade, UniWebViewTransitionEdge edge)
     {

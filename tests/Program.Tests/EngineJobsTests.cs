@@ -269,7 +269,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void CallbackFromWebToUnityForwardsLoadEventsAndDestroys()
+        public void CallbackFromWebToUnityForwardsLoadEventsMessagesAndDestroys()
         {
             using var scene = new TestScene();
             EngineHost.SetScreen(800, 600);
@@ -292,6 +292,12 @@ namespace Program.Tests
             Assert.True(EngineHost.RunUntil(() => events.Count == 4, 10));
             Assert.Same(view, bridge._webView);
             Assert.StartsWith("error -1100@", events[3]);
+
+            bridge.OnReceived.AddListener(s => events.Add("message " + s));
+            bridge.OnKeyCodeReceived.AddListener(k => events.Add("key " + k));
+            bridge.LoadFromFile("uniwebview://close?from=page", 0, 0, 0);
+            view.RaiseKeyCode(4);
+            Assert.Equal(new[] { "message uniwebview://close?from=page", "key 4" }, events.Skip(4));
 
             bridge.destroy();
             EngineHost.RunFrame();
