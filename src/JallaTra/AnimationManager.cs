@@ -30,7 +30,7 @@ namespace JallaTra
         /// </summary>
         void Start()
         {
-            StudioDataManager.Instance.ClearingProject.AddListener(() =>
+            Singleton<StudioDataManager>.Instance.ClearingProject.AddListener(() =>
             {
                 lock (animations)
                     animations.Clear();
@@ -47,7 +47,7 @@ namespace JallaTra
             foreach (var json in Animations)
             {
                 var id = transfer.GetIdFromJson(json);
-                foreach (var obj in SceneObjectsManager.Instance.Objects)
+                foreach (var obj in Singleton<SceneObjectsManager>.Instance.Objects)
                 {
                     if (obj.name != id)
                         continue;

@@ -11,7 +11,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            PersistentData.Write(path, writer => PersistentData.WriteObjects(writer, SceneObjectsManager.Instance.Objects, item =>
+            PersistentData.Write(path, writer => PersistentData.WriteObjects(writer, Singleton<SceneObjectsManager>.Instance.Objects, item =>
             {
                 var light = item.GetComponent<Light>();
                 writer.Write(light != null);
@@ -30,7 +30,7 @@ namespace JallaTra
         /// </summary>
         public static void Load(string path, bool delImage)
         {
-            var manager = SceneObjectsManager.Instance;
+            var manager = Singleton<SceneObjectsManager>.Instance;
             manager.Clear();
             PersistentData.Read(path, reader => PersistentData.ReadObjects(reader, () =>
             {

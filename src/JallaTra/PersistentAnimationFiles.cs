@@ -11,7 +11,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            PersistentData.WriteStrings(path, AnimationManager.Instance.Animations);
+            PersistentData.WriteStrings(path, Singleton<AnimationManager>.Instance.Animations);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace JallaTra
                 for (int n = reader.Read<int>(); n > 0; n--)
                     clips.Add(new ThreadToParse.ClipParseData(path, reader.reader.ReadBytes(reader.reader.Read7BitEncodedInt())));
             });
-            var parser = ThreadToParse.Instance;
+            var parser = Singleton<ThreadToParse>.Instance;
             // ClipFinish compares Count with the finished count, so Count is set before queueing.
             parser.Count = clips.Count;
             if (clips.Count == 0)
@@ -44,10 +44,10 @@ namespace JallaTra
         public static void AndroidAnimationParse(ThreadToParse.ClipParseData clipdata)
         {
             var json = Encoding.UTF8.GetString(clipdata.bytes);
-            var parser = ThreadToParse.Instance;
+            var parser = Singleton<ThreadToParse>.Instance;
             lock (parser)
             {
-                AnimationManager.Instance.Add(json);
+                Singleton<AnimationManager>.Instance.Add(json);
                 parser.ParseFinish();
             }
         }

@@ -76,7 +76,7 @@ namespace JallaTra
                 before?.Invoke(item);
                 var parent = item.transform.parent;
                 writer.Write(item.name);
-                writer.Write(SceneObjectsManager.Instance.Objects.IndexOf(parent ? parent.GetComponent<ObjectData>() : null));
+                writer.Write(Singleton<SceneObjectsManager>.Instance.Objects.IndexOf(parent ? parent.GetComponent<ObjectData>() : null));
                 WriteState(writer, Record(item.transform));
             }
         }
@@ -98,7 +98,7 @@ namespace JallaTra
                 finish.Add(() =>
                 {
                     if (parent >= 0)
-                        obj.transform.SetParent(SceneObjectsManager.Instance.Objects[parent].transform);
+                        obj.transform.SetParent(Singleton<SceneObjectsManager>.Instance.Objects[parent].transform);
                     state.Apply();
                 });
             }

@@ -7,7 +7,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            var objects = SceneObjectsManager.Instance.Objects;
+            var objects = Singleton<SceneObjectsManager>.Instance.Objects;
             PersistentData.Write(path, writer =>
             {
                 writer.Write(objects.Count);
@@ -18,7 +18,7 @@ namespace JallaTra
 
         public static void Load(string path)
         {
-            var objects = SceneObjectsManager.Instance.Objects;
+            var objects = Singleton<SceneObjectsManager>.Instance.Objects;
             PersistentData.Read(path, reader =>
             {
                 for (int i = 0, count = reader.Read<int>(); i < count; i++)

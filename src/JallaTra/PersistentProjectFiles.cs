@@ -7,7 +7,7 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            PersistentData.WriteStrings(path, ProjectFilesManager.Instance.ProjectFiles);
+            PersistentData.WriteStrings(path, Singleton<ProjectFilesManager>.Instance.ProjectFiles);
         }
 
         /// <summary>
@@ -20,7 +20,7 @@ namespace JallaTra
                 var keys = new string[reader.Read<int>()];
                 for (int i = 0; i < keys.Length; i++)
                     keys[i] = reader.Read<string>();
-                ProjectFilesManager.Instance.ProjectFiles = keys;
+                Singleton<ProjectFilesManager>.Instance.ProjectFiles = keys;
             });
         }
     }

@@ -12,8 +12,8 @@ namespace JallaTra
     {
         public static void Save(string path)
         {
-            var timelines = TimelinesManager.Instance.Timelines;
-            var objects = SceneObjectsManager.Instance.Objects;
+            var timelines = Singleton<TimelinesManager>.Instance.Timelines;
+            var objects = Singleton<SceneObjectsManager>.Instance.Objects;
             PersistentData.Write(path, writer =>
             {
                 writer.Write(timelines.Count);
@@ -35,7 +35,7 @@ namespace JallaTra
         /// </summary>
         public static void Load(string path)
         {
-            var objects = SceneObjectsManager.Instance.Objects;
+            var objects = Singleton<SceneObjectsManager>.Instance.Objects;
             var timelines = new ObservableList<TimelineItemDescription>();
             PersistentData.Read(path, reader =>
             {
@@ -49,7 +49,7 @@ namespace JallaTra
                     timelines.Add(item);
                 }
             });
-            TimelinesManager.Instance.Timelines = timelines;
+            Singleton<TimelinesManager>.Instance.Timelines = timelines;
         }
 
         private static ObjectsRecorder.Recorder StateOf(TimelineItemDescription item, ObjectData obj)
