@@ -35,10 +35,14 @@ public class AnimationTransfer : MonoBehaviour
             if (TypeName.Contains("."))
             {
                 string assemblyName = TypeName.Substring(0, TypeName.IndexOf('.'));
-                Assembly assembly = Assembly.Load(assemblyName);
-                if (assembly == null)
-                    return null;
-                type = assembly.GetType(TypeName);
+                try
+                {
+                    type = Assembly.Load(assemblyName).GetType(TypeName);
+                }
+                catch (System.IO.FileNotFoundException)
+                {
+                    // No assembly has that name, as with "Vuforia.VuforiaBehaviour".
+                }
                 if (type != null)
                     return type;
             }

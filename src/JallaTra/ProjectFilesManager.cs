@@ -200,6 +200,29 @@ namespace JallaTra
 
         public void PruneProjectPath()
         {
+            System.String defaultPath = Directory.GetCurrentDirectory();
+            System.IO.Directory.SetCurrentDirectory(projectPath);
+            // Each file in the project folder that no key's current path names is deleted, such as
+            // the file of a dropped key or an applied temporary under "_". Folders left empty are
+            // removed, longest path first so that children go before their parent. Nothing outside
+            // projectPath is touched.
+            HashSet<string> paths = new HashSet<string>();
+            foreach(var val in files.Values) {
+                paths.Add(Path.GetFullPath(val.path));
+            }
+            foreach(var file in Directory.GetFiles(".", "*", SearchOption.AllDirectories)) {
+                if(!paths.Contains(Path.GetFullPath(file))) {
+                    File.Delete(file);
+                }
+            }
+            List<string> dirs = new List<string>(Directory.GetDirectories(".", "*", SearchOption.AllDirectories));
+            dirs.Sort((a, b) => b.Length - a.Length);
+            foreach(var dir in dirs) {
+                if(Directory.GetFileSystemEntries(dir).Length == 0) {
+                    Directory.Delete(dir);
+                }
+            }
+            System.IO.Directory.SetCurrentDirectory(defaultPath);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ProjectFilesManagerCountsAppliesAndClears()
+        public void ProjectFilesManagerCountsAppliesClearsAndPrunes()
         {
             using var scene = new TestScene();
             var cwd = Directory.GetCurrentDirectory();
@@ -74,10 +74,15 @@ namespace Program.Tests
             Assert.Contains("./a.data=" + project + "a.data", changed);
             Assert.Equal(new[] { "./a.data", "./b.data" }, files.ProjectFiles.OrderBy(k => k));
             Assert.Equal(string.Empty, files.GetCurrentAbsolutePath("./c.data"));
-            Assert.Equal(cwd, Directory.GetCurrentDirectory());
             files.UnregisterFile("./b.data");
             files.ClearUselessFiles();
             Assert.Equal(new[] { "./a.data" }, files.ProjectFiles);
+
+            // Pruning leaves the table's file: the dropped key's file and the applied temporary go.
+            File.WriteAllText(project + "b.data", "");
+            files.PruneProjectPath();
+            Assert.Equal(new[] { project + "a.data" }, Directory.GetFileSystemEntries(project, "*", SearchOption.AllDirectories));
+            Assert.Equal(cwd, Directory.GetCurrentDirectory());
         }
 
         [Fact]
@@ -180,6 +185,8 @@ namespace Program.Tests
             Assert.Equal((WrapMode.Loop, WrapMode.ClampForever), (curve.preWrapMode, curve.postWrapMode));
             Assert.Null(transfer.GetClipFromJson(""));
             Assert.Null(transfer.GetIdFromJson(""));
+            // A type whose first part names no assembly is found in the referenced ones.
+            Assert.Equal(typeof(VuforiaBehaviour), transfer.GetClipFromJson(json.Replace("UnityEngine.Transform", "Vuforia.VuforiaBehaviour")).curves.Single().type);
 
             var animation = transfer.gameObject.AddComponent<Animation>();
             animation.AddClip(clip, "wave");
