@@ -34,8 +34,8 @@ public class ThreadToParse : Singleton<ThreadToParse>
         if (isDone)
         {
             print("animation load finish");
-            OnAnimationLoaded();
             isDone = false;
+            OnAnimationLoaded();
         }
         if (ClipFinish)
         {
@@ -76,10 +76,10 @@ public class ThreadToParse : Singleton<ThreadToParse>
         ThreadPool.QueueUserWorkItem(LoadAnimation, filename);
     }
 
+    // PersistentAnimationFiles.Load signals the end itself, through isDone or ClipFinish.
     void LoadAnimation(object animatorFile)
     {
         PersistentAnimationFiles.Load(animatorFile.ToString());
-        isDone = true;
     }
 
     public int Count

@@ -25,6 +25,14 @@ namespace JallaTra
         }
 
         /// <summary>
+        /// A new or loaded project starts without the old project's components.
+        /// </summary>
+        void Start()
+        {
+            Singleton<StudioDataManager>.Instance.ClearingProject.AddListener(Clear);
+        }
+
+        /// <summary>
         /// Adds a new GameObject, named after T, that holds a new T.
         /// </summary>
         public T Create()

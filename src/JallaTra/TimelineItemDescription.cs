@@ -160,6 +160,7 @@ namespace JallaTra
                 if (disposing) {
                     // Free other state (managed objects).
                     image = null;
+                    Singleton<ProjectFilesManager>.Instance.UnregisterFile(imagePath);
                 }
                 // Set large fields to null.
                 recorder.Dispose();

@@ -16,6 +16,12 @@ namespace JallaTra
         public TimelinesManager()
         {
         }
+
+        // A new or loaded project starts without the old project's timelines.
+        void Start()
+        {
+            Singleton<StudioDataManager>.Instance.ClearingProject.AddListener(() => Timelines = new ObservableList<TimelineItemDescription>());
+        }
         
         public ObservableList<TimelineItemDescription> Timelines
         {

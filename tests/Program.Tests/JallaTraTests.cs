@@ -144,6 +144,7 @@ namespace Program.Tests
         {
             using var scene = new TestScene();
             var objects = TestScene.Add<SceneObjectsManager>("Objects");
+            TestScene.Add<ProjectFilesManager>("Files");
             var manager = TestScene.Add<TimelinesManager>("Timelines");
             var old = new TimelineItemDescription();
             manager.Timelines = new ObservableList<TimelineItemDescription> { old };
@@ -190,23 +191,63 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void EmptyAnimatorFileFinishesLoadAndNewUnregistersOldKeys()
+        public void EmptyAnimatorFileFinishesLoadAndAFailingLoadReadsOnce()
         {
             using var scene = new TestScene();
             var studio = Studio();
-            Directory.CreateDirectory(scene.Folder + "a");
-            Directory.CreateDirectory(scene.Folder + "b");
-            studio.New(scene.Folder + "a/a.sproj");
+            studio.New(scene.Folder + "a.sproj");
             studio.Save();
-            Assert.Equal(4, new FileInfo(scene.Folder + "a/animator.data").Length);
-
+            Assert.Equal(4, new FileInfo(scene.Folder + "animator.data").Length);
             Assert.True(RunUntilLoaded(studio, studio.Load));
             Assert.Empty(SceneObjectsManager.Instance.Objects);
+
+            // A missing data file ends the load with one error, not with one each frame.
+            File.Delete(scene.Folder + "page.data");
+            studio.Load();
+            var read = 0;
+            TimelinesManager.Instance.TimelinesLoaded += () => read++;
+            EngineHost.RunUntil(() => false, 60);
+            Assert.Equal(1, read);
+        }
+
+        [Fact]
+        public void NewAfterLoadLeavesNothingOfTheOldProject()
+        {
+            using var scene = new TestScene();
+            var studio = Studio();
+            NewAndSave(studio, scene.Folder);
+            Assert.True(RunUntilLoaded(studio, studio.Load));
+            Directory.CreateDirectory(scene.Folder + "b");
             studio.New(scene.Folder + "b/b.sproj");
             var files = ProjectFilesManager.Instance;
-            Assert.Contains("./b.sproj", files.ProjectFiles);
-            Assert.DoesNotContain("./a.sproj", files.ProjectFiles);
+            Assert.Equal(new[] { "./b.sproj" }, files.ProjectFiles.Where(k => !k.EndsWith(".data")));
             Assert.StartsWith(scene.Folder + "b/", files.GetCurrentAbsolutePath("./model.data"));
+
+            studio.Save();
+            Assert.True(RunUntilLoaded(studio, studio.Load));
+            // Only the managers' GameObjects are left.
+            Assert.Equal(11, EngineHost.GameObjects.Count());
+            Assert.Empty(TimelinesManager.Instance.Timelines);
+            Assert.Empty(AnimationManager.Instance.Animations);
+        }
+
+        [Fact]
+        public void ThreadAnimationParseAndLoadRaiseOnAnimationLoadedOnce()
+        {
+            using var scene = new TestScene();
+            var studio = Studio();
+            NewAndSave(studio, scene.Folder);
+            var parser = ThreadToParse.Instance;
+            var raised = 0;
+            parser.OnAnimationLoaded += () => raised++;
+            foreach (var load in new Action[] { () => parser.ThreadAnimationParse(scene.Folder + "animator.data"), studio.Load })
+            {
+                raised = 0;
+                load();
+                Assert.True(EngineHost.RunUntil(() => raised > 0));
+                EngineHost.RunUntil(() => false, 60);
+                Assert.Equal(1, raised);
+            }
         }
     }
 }
