@@ -1,5 +1,6 @@
-// The engine's part for this app, on the engine stand-in: it builds in code the scene that the app's components need,
-// invokes [ContextMenu] entries as the editor would, runs the player loop and prints the scene's hierarchy.
+// The engine's part for this app, on the engine stand-in: it loads the settings (BuildSupport/) as the app does at boot,
+// builds in code the scene that the app's components need, invokes [ContextMenu] entries as the editor would, runs the
+// player loop and prints the scene's hierarchy.
 // Usage: Example ["Menu Label" ...] projectFolder    e.g. "New Project" "Save Project" demo   or   "Load Project" demo
 using System;
 using System.IO;
@@ -16,6 +17,7 @@ static class Example
 
     static int Main(string[] args)
     {
+        LoadSettings();
         var studio = BuildScene();
         if (args.Length == 0)
         {
@@ -61,6 +63,7 @@ static class Example
         Add<PacketDataController>("PacketDataController");
         Add<SubAppDataController>("SubAppDataController");
         Add<ResDownloadCtrl>("ResDownloadCtrl");
+        Add<ResLoadController>("ResLoadController");
         Add<NetDataController>("NetDataController");
         Add<SenseBehaviourHandler>("SenseBehaviourHandler");
 
@@ -90,6 +93,15 @@ static class Example
         reporter.AddComponent<ReporterGUI>();
         Add<CallbackFromWebToUnity>("WebBridge");
         return studio;
+    }
+
+    /// <summary>As the app does at boot: each settings file that exists (relative to the working folder) is loaded.</summary>
+    static void LoadSettings()
+    {
+        foreach (var (file, load) in new (string, Action<string>)[] { ("BuildSupport/httpconfig.json", JsonHelper.loadHttpConfigJSON),
+            ("BuildSupport/extconfig.json", JsonHelper.loadExtConfigJSON), ("BuildSupport/errorstr.json", JsonHelper.loadErrorStrConfigJSON) })
+            if (File.Exists(file))
+                load(File.ReadAllText(file));
     }
 
     static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();

@@ -17,7 +17,8 @@ namespace ObdaZa {
   /// <summary>Answers of AndroidHelper.GetNetState.</summary>
   public enum NetState { WIFI = 1 }
 
-  public enum InfoType { TextureInfo }
+  /// <summary>How a ResloadInfo's data is read: text, or an image into a Texture2D.</summary>
+  public enum InfoType { TextInfo, TextureInfo }
 
   public enum OrderType { downloadResOrder }
 

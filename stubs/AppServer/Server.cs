@@ -1,4 +1,4 @@
-// Stand-in for the app's server: statistics, log upload, app lists and subscribe state, on loopback only.
+// Stand-in for the app's server: statistics, log upload, app lists, subscribe state and the apps' files, on loopback only.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,12 +20,14 @@ namespace AppServer
     }
 
     /// <summary>
-    /// Answers every request with {"errno":0|n,"errmsg":"...","data":...}. The app lists, purchases and subscriptions
+    /// GET /res/path answers the file res/path beside the data file (the apps' files, images); every other request is
+    /// answered with {"errno":0|n,"errmsg":"...","data":...}. The app lists, purchases and subscriptions
     /// come from the data file; everything else is kept in memory for the server's lifetime (across Stop and Start).
     /// </summary>
     public class Server
     {
         private readonly JObject store;
+        private readonly string resFolder;
         private readonly object gate = new object();
         private HttpListener listener;
         /// <summary>Download count per "mid/cid".</summary>
@@ -42,6 +44,7 @@ namespace AppServer
         public Server(string dataFile)
         {
             store = JObject.Parse(File.ReadAllText(dataFile));
+            resFolder = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataFile)), "res");
         }
 
         public void Start(int port)
@@ -72,6 +75,8 @@ namespace AppServer
         private void Answer(HttpListenerContext ctx)
         {
             HttpListenerRequest req = ctx.Request;
+            if (AnswerFile(ctx))
+                return;
             JObject reply;
             try
             {
@@ -104,6 +109,20 @@ namespace AppServer
             ctx.Response.ContentLength64 = text.Length;
             ctx.Response.OutputStream.Write(text, 0, text.Length);
             ctx.Response.Close();
+        }
+
+        /// <summary>Sends res/path for GET /res/path when that file exists.</summary>
+        private bool AnswerFile(HttpListenerContext ctx)
+        {
+            string path = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath);
+            string file = path.StartsWith("/res/") ? resFolder + path.Substring(4) : null;
+            if (ctx.Request.HttpMethod != "GET" || !File.Exists(file))
+                return false;
+            byte[] data = File.ReadAllBytes(file);
+            ctx.Response.ContentLength64 = data.Length;
+            ctx.Response.OutputStream.Write(data, 0, data.Length);
+            ctx.Response.Close();
+            return true;
         }
 
         private static JObject Json(byte[] body)

@@ -23,7 +23,15 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string persistentDataPath => EngineHost.PersistentDataPath;
+        // The engine makes the folder before the app runs.
+        public static string persistentDataPath
+        {
+            get
+            {
+                System.IO.Directory.CreateDirectory(EngineHost.PersistentDataPath);
+                return EngineHost.PersistentDataPath;
+            }
+        }
         public static string streamingAssetsPath => EngineHost.StreamingAssetsPath;
         public static string version => "1.0";
     }

@@ -43,7 +43,7 @@ namespace UnityEngine
                 });
                 return;
             }
-            var path = url.StartsWith("file://") ? "/" + Uri.UnescapeDataString(url.Substring(7)).TrimStart('/') : url;
+            var path = LocalPath(url);
             try
             {
                 bytes = File.ReadAllBytes(path);
@@ -54,6 +54,9 @@ namespace UnityEngine
             }
             done = true;
         }
+        // The file a file:// URL names: file:///a/b (or file://a/b) is /a/b; other text is a path already.
+        internal static string LocalPath(string url) =>
+            url.StartsWith("file://") ? "/" + Uri.UnescapeDataString(url.Substring(7)).TrimStart('/') : url;
         public bool isDone => done;
         public byte[] bytes { get; private set; } = new byte[0];
         public string error { get; private set; }
@@ -109,27 +112,15 @@ namespace UnityEngine.Networking
             return new UnityWebRequestAsyncOperation { webRequest = this };
         }
 
+        // A file:// URL is read from disk by WWW's rule.
         async Task Send()
         {
             try
             {
-                using var message = new HttpRequestMessage(new HttpMethod(method), url) { Content = body };
-                using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
-                int code = (int)response.StatusCode;
-                long? total = response.Content.Headers.ContentLength;
-                using var stream = await response.Content.ReadAsStreamAsync(cancel.Token);
-                var data = new MemoryStream();
-                var buffer = new byte[16384];
-                int n;
-                while ((n = await stream.ReadAsync(buffer, cancel.Token)) > 0)
-                {
-                    data.Write(buffer, 0, n);
-                    if (total > 0)
-                        downloadProgress = Math.Min(1f, (float)data.Length / total.Value);
-                }
-                downloadHandler.data = data.ToArray();
-                if (code >= 400)
-                    error = $"HTTP/1.1 {code} {response.ReasonPhrase}";
+                if (url.StartsWith("file://"))
+                    downloadHandler.data = File.ReadAllBytes(WWW.LocalPath(url));
+                else
+                    await Download();
             }
             catch (Exception e)
             {
@@ -138,6 +129,27 @@ namespace UnityEngine.Networking
             }
             downloadProgress = 1;
             done = true;
+        }
+
+        async Task Download()
+        {
+            using var message = new HttpRequestMessage(new HttpMethod(method), url) { Content = body };
+            using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
+            int code = (int)response.StatusCode;
+            long? total = response.Content.Headers.ContentLength;
+            using var stream = await response.Content.ReadAsStreamAsync(cancel.Token);
+            var data = new MemoryStream();
+            var buffer = new byte[16384];
+            int n;
+            while ((n = await stream.ReadAsync(buffer, cancel.Token)) > 0)
+            {
+                data.Write(buffer, 0, n);
+                if (total > 0)
+                    downloadProgress = Math.Min(1f, (float)data.Length / total.Value);
+            }
+            downloadHandler.data = data.ToArray();
+            if (code >= 400)
+                error = $"HTTP/1.1 {code} {response.ReasonPhrase}";
         }
 
         public void Abort() => cancel.Cancel();

@@ -16,7 +16,7 @@ namespace Program.Tests
         const string Data = @"{
             ""apps"": {
                 ""free1"": [ { ""Cid"": ""zoo_free"", ""Cname"": ""Zoo"", ""Url"": ""http://old/f/zoo_free/"", ""free"": true } ],
-                ""paid1"": [ { ""Cid"": ""castle"", ""Cname"": ""Castle"", ""Url"": ""http://old/p/castle/"", ""free"": false },
+                ""paid1"": [ { ""Cid"": ""castle"", ""Cname"": ""Castle"", ""Url"": ""http://old/castle/"", ""free"": false },
                              { ""Cid"": ""ocean"", ""Cname"": ""Ocean"", ""Url"": ""http://old/p/ocean/"", ""free"": false },
                              { ""Cid"": ""demo_free"", ""Cname"": ""Demo"", ""Url"": ""http://old/f/demo_free/"", ""free"": true } ] },
             ""purchases"": { ""u2"": [ ""castle"" ] },
@@ -31,14 +31,16 @@ namespace Program.Tests
         {
             dataFile = Path.Combine(scene.Folder, "apps.json");
             File.WriteAllText(dataFile, Data);
+            // The shipped res folder; ocean's files (res/paid/p/ocean/) are missing.
+            Directory.CreateSymbolicLink(scene.Folder + "res", AppContext.BaseDirectory + "res");
             port = new Uri(TestScene.LoopbackUrl()).Port;
             server = new Server(dataFile);
             server.Start(port);
             // The shipped settings, moved to this port.
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "src/ObdaZa/httpconfig.json")))
+            while (!File.Exists(Path.Combine(dir.FullName, "BuildSupport/httpconfig.json")))
                 dir = dir.Parent;
-            string settings = File.ReadAllText(Path.Combine(dir.FullName, "src/ObdaZa/httpconfig.json"));
+            string settings = File.ReadAllText(Path.Combine(dir.FullName, "BuildSupport/httpconfig.json"));
             JsonHelper.loadHttpConfigJSON(settings.Replace("127.0.0.1:5080", "127.0.0.1:" + port));
             ExtConfig.APPID = "paid1";
             ExtConfig.FREEBUCKET = "free1";
@@ -172,13 +174,43 @@ namespace Program.Tests
             new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u2" };
             bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
             Assert.True(EngineHost.RunUntil(() => App(bus, "ocean") != null && bus.Of(MSGType.MSG_SubAppDataSwitch_SubscribedTheAccount).Any()));
-            Assert.Equal(("http://cdn/paid/p/castle/", 1), (App(bus, "castle").dlurl, App(bus, "castle").isBuy));
+            Assert.Equal(("http://cdn/paid/castle/", 1), (App(bus, "castle").dlurl, App(bus, "castle").isBuy));
             Assert.Equal(0, App(bus, "ocean").isBuy);
             Assert.Null(App(bus, "demo_free")); // a free app is not in the paid list
 
             new DataBase("userbean").Value = new UserInfoBean { type = 2, unionid = "u3" };
             bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
             Assert.True(EngineHost.RunUntil(() => bus.Of(MSGType.MSG_SubAppDataSwitch_UnSubscribedToTheAccount).Any()));
+        }
+
+        [Fact]
+        public void UserInfo_AvatarLoadedFromTheServer()
+        {
+            TestScene.Add<WXUserDataController>("wx");
+            TestScene.Add<ResLoadController>("resload");
+            var bus = TestScene.Add<ObdaZaTests.Probe>("bus");
+            bus.Obj(MSGType.MSG_UserInfo_UserInfo, new UserInfoBean { unionid = "u2", headimgurl = server.BaseUrl + "res/headimg.png" });
+            var user = (UserInfoBean)new DataBase("userbean").Value;
+            Assert.True(EngineHost.RunUntil(() => user.headImgTexture != null));
+            Assert.Equal((8, 6), (user.headImgTexture.width, user.headImgTexture.height));
+        }
+
+        [Fact]
+        public void QueryCache_LoadsEachAppsFilesFromTheServer()
+        {
+            TestScene.Add<NetDataController>("net");
+            TestScene.Add<SubAppDataController>("subapps");
+            TestScene.Add<ResLoadController>("resload");
+            var bus = TestScene.Add<ObdaZaTests.Probe>("bus");
+            new DataBase("userbean", new UserInfoBean { type = 2, unionid = "u2" });
+            bus.Send(new MessageBase(MSGType.MSG_SubAppDataSwitch_QueryCache));
+            Assert.True(EngineHost.RunUntil(() => bus.Of(MSGType.meg_appstatedata_applistupdate).Count == 4));
+            EngineHost.RunUntil(() => false, 50);
+            var castle = App(bus, "castle");
+            Assert.Equal(("Castle", "1.2.0", "6 MB", "r13", "Demo Studio", "Walk through a medieval castle.\n", 4),
+                (castle.name, castle.version, castle.sizeinfo, castle.releaseid, castle.authorname, castle.intruduction, castle.iconTexture.width));
+            Assert.All(bus.Of(MSGType.meg_appstatedata_applistupdate), a => Assert.Same(castle, a));
+            Assert.Equal(("Ocean", null, null), (App(bus, "ocean").name, App(bus, "ocean").version, App(bus, "ocean").iconTexture));
         }
     }
 }
