@@ -78,6 +78,8 @@ namespace JallaTra
         void OnFinished(Texture2D texture)
         {
             Destroy(takeImageCamera.gameObject);
+            // Destroy is deferred, so the camera is dropped now: a callback's request starts a new capture.
+            takeImageCamera = null;
             // Loops over a snapshot, so a callback may change the list without breaking the loop.
             foreach (var callback in callbacks.ToArray())
             {
@@ -116,6 +118,7 @@ namespace JallaTra
             texture.ReadPixels(new Rect(0, 0, src.width, src.height), 0, 0);
 
             RenderTexture.active = lastActive;
+            RenderTexture.ReleaseTemporary(temp);
             texture.Apply();
 
             finished = true;

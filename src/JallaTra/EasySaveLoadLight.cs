@@ -11,14 +11,14 @@ namespace JallaTra
         public EasySaveLoadLight() : base(typeof(Light)) { }
 
         /// <summary>
-        /// Returns the new GameObject that holds the Light, not the Light component itself.
+        /// Returns the Light component, on a new GameObject.
         /// </summary>
         public override object Read(ES2Reader reader)
         {
             var light = new GameObject();
             var lightComponent = light.AddComponent<Light>();
             Read(reader, lightComponent);
-            return light;
+            return lightComponent;
         }
 
         public override void Read(ES2Reader reader, object obj)

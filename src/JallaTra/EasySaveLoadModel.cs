@@ -34,7 +34,7 @@ namespace JallaTra
             manager.Clear();
             PersistentData.Read(path, reader => PersistentData.ReadObjects(reader, () =>
             {
-                var obj = reader.Read<bool>() ? (GameObject)new EasySaveLoadLight().Read(reader) : new GameObject();
+                var obj = reader.Read<bool>() ? ((Light)new EasySaveLoadLight().Read(reader)).gameObject : new GameObject();
                 if (reader.Read<bool>())
                     obj.AddComponent<MeshRenderer>().material = ((JallaTraMaterial)new EasySaveLoadMaterial().Read(reader)).material;
                 manager.Add(obj.AddComponent<ObjectData>());

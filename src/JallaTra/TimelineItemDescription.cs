@@ -38,7 +38,7 @@ namespace JallaTra
                 recorder.Add((obj as Component).transform);
             }
             
-            groups.OnChange+=()=>{Changed("Groups");};
+            groups.OnChange+=GroupsChanged;
             
             // These handlers keep the recorder in step with later additions and removals. The
             // static events hold this instance until Dispose unsubscribes.
@@ -93,10 +93,10 @@ namespace JallaTra
             set
             {
 
-                groups.OnChange-=()=>{Changed("Groups");};
+                groups.OnChange-=GroupsChanged;
                 groups = value;
                 Changed("Groups");
-                groups.OnChange+=()=>{Changed("Groups");};
+                groups.OnChange+=GroupsChanged;
             }
         }
         public ObjectsRecorder Recorder
@@ -168,6 +168,10 @@ namespace JallaTra
                 disposed = true;
             }
         }
+        private void GroupsChanged()
+        {
+            Changed("Groups");
+        }
         private void Changed(string propertyName)
         {
             PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
@@ -193,8 +197,11 @@ namespace JallaTra
         public virtual TimelineItemDescription Copy()
         {
             // This is a shallow copy: the clone shares groups, recorder and cached image with the
-            // original, and it does not subscribe to the static events.
-            return MemberwiseClone() as TimelineItemDescription;
+            // original, and it does not subscribe to the static events. Its finalizer is suppressed,
+            // so it never disposes the original's recorder.
+            var copy = MemberwiseClone() as TimelineItemDescription;
+            System.GC.SuppressFinalize(copy);
+            return copy;
         }
         private void OnObjectDataAdded(ObjectData obj) {
             recorder.Add((obj as Component).transform);

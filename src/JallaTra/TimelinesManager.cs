@@ -32,14 +32,14 @@ namespace JallaTra
             set
             {
                 // Every old timeline is disposed before the swap, which releases its static
-                // handlers and recorder. The new list's items are taken as given, and listeners
-                // run after the swap.
-                while (timelines.Count > 0) {
+                // handlers and recorder, unless the same list is assigned back. The new list's
+                // items are taken as given, and listeners run after the swap.
+                while (timelines != value && timelines.Count > 0) {
                     timelines[timelines.Count - 1].Dispose();
                     timelines.RemoveAt(timelines.Count -1);
 
                 }
-                timelines.Clear();
+                if (timelines != value) timelines.Clear();
                 timelines = value;
 
                 if(TimelinesLoaded != null) {

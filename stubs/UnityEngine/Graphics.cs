@@ -56,6 +56,7 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) =>
             new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public static class Graphics

@@ -104,6 +104,9 @@ namespace Program.Tests
             Assert.True(EngineHost.RunUntil(() => later.Count == 1, 5));
             Assert.Equal(2, shots.Count);
             Assert.NotSame(shots[0], later[0]);
+            // A request made inside a callback gets its own capture.
+            reader.TakeImage(t => reader.TakeImage(later.Add));
+            Assert.True(EngineHost.RunUntil(() => later.Count == 2, 5));
             Assert.Null(GameObject.Find("Take Image Camera"));
         }
 
@@ -118,7 +121,7 @@ namespace Program.Tests
             light.shadowResolution = UnityEngine.Rendering.LightShadowResolution.High;
             light.cullingMask = 5;
 
-            var copy = ((GameObject)RoundTrip(new EasySaveLoadLight(), light)).GetComponent<Light>();
+            var copy = (Light)RoundTrip(new EasySaveLoadLight(), light);
             Assert.Equal((2.5f, new Color(1, 0.5f, 0.25f), LightType.Spot, 5), (copy.intensity, copy.color, copy.type, copy.cullingMask));
             Assert.Equal(UnityEngine.Rendering.LightShadowResolution.High, copy.shadowResolution);
             Assert.Null(copy.cookie);
@@ -126,7 +129,7 @@ namespace Program.Tests
             var cookie = new Texture2D(2, 1);
             cookie.SetPixels32(new[] { new Color32(1, 2, 3, 4), new Color32(5, 6, 7, 8) });
             light.cookie = cookie;
-            copy = ((GameObject)RoundTrip(new EasySaveLoadLight(), light)).GetComponent<Light>();
+            copy = (Light)RoundTrip(new EasySaveLoadLight(), light);
             Assert.Equal(cookie.GetPixels32(), ((Texture2D)copy.cookie).GetPixels32());
         }
 

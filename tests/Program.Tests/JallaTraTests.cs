@@ -159,6 +159,9 @@ namespace Program.Tests
             // The disposed item no longer follows the scene objects; the new one does.
             objects.Add(TestScene.Add<ObjectData>("A"));
             Assert.Single(next[0].Recorder.Recorders);
+            // The same list assigned back keeps its items.
+            manager.Timelines = next;
+            Assert.Single(Assert.Single(next).Recorder.Recorders);
         }
 
         [Fact]
@@ -187,8 +190,22 @@ namespace Program.Tests
             item.ImagePath = null;
             files.ClearUselessFiles();
             Assert.DoesNotContain("./a.png", files.ProjectFiles);
+
+            // A dropped shallow copy leaves the recorder alone; a replaced Groups list no longer raises.
+            objects.Add(obj = TestScene.Add<ObjectData>("B"));
+            DropCopy(item);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Single(item.Recorder.Recorders);
+            var old = item.Groups;
+            item.Groups = new ObservableList<State.KeyframeItemDescription>();
+            item.PropertyChanged += (s, e) => Assert.Fail(e.PropertyName);
+            old.Add(null);
             item.Dispose();
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void DropCopy(TimelineItemDescription item) => item.Copy();
 
         [Fact]
         public void EmptyAnimatorFileFinishesLoadAndAFailingLoadReadsOnce()
