@@ -110,6 +110,7 @@ namespace ObdaZa {
           Debug.Log(e.Message);
         }
       }
+      request.Dispose();
     }
 
     /// <summary>
@@ -185,6 +186,7 @@ namespace ObdaZa {
           Debug.Log(e.Message);
         }
       }
+      request.Dispose();
     }
 
     /// <summary>
@@ -246,9 +248,9 @@ namespace ObdaZa {
         }
         _useProgress = TempServerProgress.ToString();
       }
-      // Merging happens only when both strings have the same length; otherwise the local string is
-      // sent as is. Each character must be a digit, or int.Parse throws.
-      if (_useProgress.Length == AppUserInfoBean.useProgress.Length) {
+      // Merging happens only when the server sent a progress of the same length; otherwise the local
+      // string is sent as is. Each character must be a digit, or int.Parse throws.
+      if (AppUserInfoBean.useProgress != null && _useProgress.Length == AppUserInfoBean.useProgress.Length) {
         System.Text.StringBuilder combineUseProgress = new System.Text.StringBuilder(string.Empty);
         for (int i = 0; i < _useProgress.Length; i++) {
           int CurLocalProgress = int.Parse(_useProgress.Substring(i, 1));
@@ -306,6 +308,7 @@ namespace ObdaZa {
           Debug.Log(e.Message);
         }
       }
+      request.Dispose();
     }
 
     /// <summary>保存失败缓存</summary>
@@ -352,6 +355,7 @@ namespace ObdaZa {
           Debug.Log(e.Message);
         }
       }
+      request.Dispose();
     }
 
     /// <summary>
@@ -410,9 +414,11 @@ namespace ObdaZa {
             Debug.Log(e.Message);
           }
         }
+        request.Dispose();
       } else {
         Debug.Log("load log faild = " + logwww.error);
       }
+      logwww.Dispose();
     }
     /// <summary>
     /// 关联日程数据和日志记录
@@ -456,6 +462,7 @@ namespace ObdaZa {
           Debug.Log(e.Message);
         }
       }
+      request.Dispose();
     }
 
   }

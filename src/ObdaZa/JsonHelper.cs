@@ -22,6 +22,7 @@ namespace ObdaZa {
       // Example: with packet id "p1" and appid "a1" the path is CACHE_PATH + "p1/a1.json", so
       // CACHE_PATH must end with a separator.
       string jsonfile= Config.CACHE_PATH+ packetid + "/" + appid + ".json";
+      bool answered = false;
       try {
         if (File.Exists(jsonfile)) {
           string text = string.Empty;
@@ -37,20 +38,24 @@ namespace ObdaZa {
             if (jd.Contains(s)) {
               string s3 = string.Empty;
               // The explicit cast requires a JSON string value; a number or object throws, and the
-              // catch then passes null to the callback.
+              // catch then logs it and passes null to the callback.
               s3 = (string)jd[s];
               textDict[s] = s3;
             } else {
               Debug.Log("error json not find this appname---" + packetid);
             }
           }
+          answered = true;
           onfinsh(textDict);//解析完成后，回调
         } else {
+          answered = true;
           onfinsh(null);
           Debug.LogWarning("JSON flie not find =" + jsonfile);
         }
-      } catch (Exception) {
-        onfinsh(null);
+      } catch (Exception e) {
+        Debug.LogWarning(e.Message);
+        // A callback that threw has been called already.
+        if (!answered) onfinsh(null);
       }
     }
 

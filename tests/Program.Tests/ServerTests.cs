@@ -131,9 +131,10 @@ namespace Program.Tests
             Assert.True(EngineHost.RunUntil(() => Bean == null));
             Assert.Equal((3, "0111"), (record.UsedTime, record.UseProgress));
 
-            // An openId the server doesn't know: its errmsg is cached for a PUT retry.
+            // An openId the server doesn't know, in a reply without useProgress: its errmsg is cached for a PUT retry.
             Counts.GetAppUserCountInfo("u2", "castle");
             Assert.True(EngineHost.RunUntil(() => Bean.openId != null));
+            Bean.useProgress = null;
             server.Stop();
             server = new Server(dataFile);
             server.Start(port);
