@@ -23,11 +23,10 @@ public class AdaptiveScreen : MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
         Debug.Log("Screen.height = "+ Screen.height);
-        float CurtransformY=Screen.currentResolution.height;
+        float CurtransformY=Screen.height;
  
-        // Scales the starting y by display height / 1080 and forces x to 0. Example: a start y of
-        // 540 on a 2160-pixel display gives 1080. currentResolution is the display's resolution,
-        // not the window's.
+        // Scales the starting y by window height / 1080 and forces x to 0. Example: a start y of
+        // 540 in a 2160-pixel window gives 1080.
         transform.position = new Vector3(0,(v.y * CurtransformY / SCREEN_HEIGHT), v.z);
     }
 }

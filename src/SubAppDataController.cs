@@ -454,9 +454,9 @@ public class SubAppDataController : DataControllerBase
                 {
                     ObjectMessage omsm = msg as ObjectMessage;
                     PlayerPrefsBean bean = omsm.value as PlayerPrefsBean;
-                    // Pauses only when OnlyWiFiDown is set to 1 and the network state is WIFI. The
+                    // Pauses only when OnlyWiFiDown is set to 1 and the network state is not WIFI. The
                     // new state is kept in memory only, and nothing is written to the database.
-                    if (bean.Key.Equals("OnlyWiFiDown")&&bean.IntValue == 1 && Config.getNetState()==(int)NetState.WIFI)
+                    if (bean.Key.Equals("OnlyWiFiDown")&&bean.IntValue == 1 && Config.getNetState()!=(int)NetState.WIFI)
                     {
                         foreach (SubAppBean item in datas.Values)
                         {

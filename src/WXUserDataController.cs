@@ -54,6 +54,9 @@ public class WXUserDataController : DataControllerBase
                 {
                     StringMessage sm = msg as StringMessage;
                     string isOnlyWifi = sm.value;
+                    // Before a user is loaded or logged in there is no union id to keep it under.
+                    if (curUserBean == null)
+                        break;
                     // Convert.ToInt32 throws FormatException for non-numeric text and returns 0
                     // for null.
                     curUserBean.isonlywifi = Convert.ToInt32(isOnlyWifi);
@@ -92,8 +95,8 @@ public class WXUserDataController : DataControllerBase
                 {
                     EventMessage event_msg = msg as EventMessage;
                     // Replies through the caller's callback with slot 0 replaced by the current
-                    // bean.
-                    event_msg.datas[0] = data.Value;
+                    // bean, null when there is none.
+                    event_msg.datas[0] = data == null ? null : data.Value;
                     event_msg.callback(event_msg.datas);
                     break;
                 }

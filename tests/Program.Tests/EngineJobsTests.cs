@@ -236,17 +236,17 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AdaptiveScreenScalesStartHeightByDisplayHeight()
+        public void AdaptiveScreenScalesStartHeightByWindowHeight()
         {
             using var scene = new TestScene();
-            EngineHost.SetScreen(3840, 2160);
+            EngineHost.SetScreen(960, 540);
             var adaptive = TestScene.Add<AdaptiveScreen>("panel");
             adaptive.transform.position = new Vector3(5, 540, 7);
 
             EngineHost.RunFrame();
             EngineHost.RunFrame();
 
-            Assert.Equal(new Vector3(0, 1080, 7), adaptive.transform.position);
+            Assert.Equal(new Vector3(0, 270, 7), adaptive.transform.position);
         }
 
         [Fact]

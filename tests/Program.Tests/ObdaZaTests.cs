@@ -280,10 +280,11 @@ namespace Program.Tests
             App(bus, "x").tags.AddType(new TypeBase(TypeID.AppDownLoad));
             App(bus, "y").iconTexture = new Texture2D(1, 1);
             var wifionly = new PlayerPrefsBean { Key = "OnlyWiFiDown", IntValue = 1 };
-            bus.Obj(meg_systemconfigdataswitch_setting_down, wifionly);
             EngineHost.NetworkType = (int)NetState.WIFI;
+            bus.Obj(meg_systemconfigdataswitch_setting_down, wifionly);
             bus.Obj(meg_systemconfigdataswitch_setting_down, new PlayerPrefsBean { Key = "OnlyWiFiDown" });
             Assert.Empty(bus.Of(meg_appstatemanager_pausetask));
+            EngineHost.NetworkType = 0; // mobile data
             bus.Obj(meg_systemconfigdataswitch_setting_down, wifionly);
             new DataBase("userbean").Value = new UserInfoBean { isonlywifi = 1 };
             bus.Msg(meg_systemconfigdataswitch_initover);
@@ -319,6 +320,8 @@ namespace Program.Tests
             using var scene = new TestScene();
             var bus = WxUser(null);
             Assert.Empty(bus.Of(MSG_Guide_InitUser));
+            bus.Str(MSG_UserInfo_SetISOnlyWifi, "0");
+            Assert.Null(Ask(bus, MSG_UserInfo_GetUserBean, null));
             foreach (var (lasttime, expired) in new[] { (SecondsAgo(60), 0), (SecondsAgo(ExtConfig.TOKEN_EXPIRED_TIME), 1), ("never", 1) })
             {
                 StoreUser(lasttime);
