@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: value types (vectors, quaternion, colours, rect, keyframe, resolution).
+// Stand-in for the Unity engine: value types (vectors, quaternion, colours, rect, keyframe).
 using System;
 
 namespace UnityEngine
@@ -88,12 +88,6 @@ namespace UnityEngine
         public float width { get; set; }
         public float height { get; set; }
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
-    }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
     }
 
     public struct Keyframe

@@ -40,8 +40,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        // The display, a full-HD monitor; the window (width, height) may be smaller.
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
     }
 
     public static class Time
