@@ -72,7 +72,7 @@ namespace JallaTra
             cameraObj.transform.localRotation = Quaternion.identity;
             cameraObj.transform.localScale = Vector3.zero;
             takeImageCamera.CopyFrom(targetCamera);
-            var imageReader = cameraObj.gameObject.AddComponent<CameraImageReaderComponent>();
+            var imageReader = cameraObj.AddComponent<CameraImageReaderComponent>();
             imageReader.TakeImage(OnFinished);
         }
         void OnFinished(Texture2D texture)

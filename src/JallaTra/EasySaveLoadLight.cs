@@ -63,7 +63,7 @@ namespace JallaTra
             writer.Write(light.bounceIntensity);
             writer.Write(light.color);
             writer.Write(light.colorTemperature);
-            var not_cookie_null = light.cookie != null ? true : false;
+            var not_cookie_null = light.cookie != null;
             writer.Write(not_cookie_null);
             if (not_cookie_null) writer.Write(light.cookie);
             writer.Write(light.cookieSize);

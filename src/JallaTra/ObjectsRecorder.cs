@@ -84,7 +84,7 @@ namespace JallaTra
             // refresh it.
             if (!recorders.ContainsKey(transform.GetInstanceID()))
             {
-                var recorder = new Recorder(transform.transform);
+                var recorder = new Recorder(transform);
                 recorder.Record();
                 recorders.Add(transform.GetInstanceID(), recorder);
             }
@@ -192,9 +192,7 @@ namespace JallaTra
             {
                 // Shallow copy: the snapshot structs are duplicated and the Transform reference is
                 // shared.
-                var newRecorder = MemberwiseClone() as Recorder;
-
-                return newRecorder;
+                return MemberwiseClone() as Recorder;
             }
         }
     }

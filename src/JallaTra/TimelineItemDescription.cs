@@ -32,10 +32,10 @@ namespace JallaTra
         public TimelineItemDescription()
         {
             // The recorder starts with the transform of every object already in
-            // SceneObjectsManager. Each object must be a Component.
+            // SceneObjectsManager.
             recorder = new ObjectsRecorder();
             foreach(var obj in Singleton<SceneObjectsManager>.Instance.Objects) {
-                recorder.Add((obj as Component).transform);
+                recorder.Add(obj.transform);
             }
             
             groups.OnChange+=GroupsChanged;
@@ -204,11 +204,11 @@ namespace JallaTra
             return copy;
         }
         private void OnObjectDataAdded(ObjectData obj) {
-            recorder.Add((obj as Component).transform);
+            recorder.Add(obj.transform);
         }
 
         private void OnObjectDataRemoved(ObjectData obj) {
-            recorder.Remove((obj as Component).transform);
+            recorder.Remove(obj.transform);
             
         }
     }
