@@ -79,9 +79,9 @@ public class AnimationTransfer : MonoBehaviour
             AnimationCurve curve = new AnimationCurve();
             // Keys are added in list order. AddKey sorts them by time and skips a key whose time
             // is already taken.
-            foreach (_KeyframeData keyfrmaeData in keys)
+            foreach (_KeyframeData keyframeData in keys)
             {
-                curve.AddKey(keyfrmaeData.GetKeyframe());
+                curve.AddKey(keyframeData.GetKeyframe());
             }
 
             curve.postWrapMode = postWrapMode;

@@ -219,8 +219,8 @@ public class WXUserDataController : DataControllerBase
         order.autoStartTask = true;
         order.updateOrderTargetMsgID.Add(MSGType.MSG_UserInfo_GetUserHeadImgTexture);
         order.updateOrderTargetMsgID.Add(MSGType.MSG_SystemConfig_UpdateUserHeadImgTexture);
-        ObjectMessage oreder_msg = new ObjectMessage(MSGType.meg_downloadmanager_createorder, order);
-        SendMsg(oreder_msg);
+        ObjectMessage order_msg = new ObjectMessage(MSGType.meg_downloadmanager_createorder, order);
+        SendMsg(order_msg);
         return order;
     }
 }
