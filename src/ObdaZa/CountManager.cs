@@ -19,7 +19,7 @@ namespace ObdaZa {
     /// </summary>
     private ResponseBean.GetAppInfoBean AppUserInfoBean;
 
-    #region Instance DestoryFunction
+    #region Instance DestroyFunction
     /// <summary>
     /// Private, so the only instance comes through Instance.
     /// </summary>
@@ -32,7 +32,7 @@ namespace ObdaZa {
     /// 析构释放静态实例
     /// </summary>
     public static void Exit() {
-      g_this.Destory();
+      g_this.Destroy();
       g_this = null;
     }
     /// <summary>
@@ -51,7 +51,7 @@ namespace ObdaZa {
     /// <summary>
     /// 析构函数，管理主动释放的资源
     /// </summary>
-    private void Destory() {
+    private void Destroy() {
 
     }
     #endregion
@@ -369,8 +369,7 @@ namespace ObdaZa {
 
     private IEnumerator _uploadLogFile(string userid,string path) {
       string updatelogurl = WebConfig.uploadLogFile.rooturl;
-      string filepath = string.Empty;
-      filepath = "file:///" + path;
+      string filepath = "file:///" + path;
       // The local file is read through WWW, and its bytes are then posted as form field "file".
       WWW logwww = new WWW(filepath);
       yield return logwww;

@@ -36,11 +36,9 @@ namespace ObdaZa {
           Dictionary<string, string> textDict = new Dictionary<string, string>();
           foreach (string s in datas) {
             if (jd.Contains(s)) {
-              string s3 = string.Empty;
               // The explicit cast requires a JSON string value; a number or object throws, and the
               // catch then logs it and passes null to the callback.
-              s3 = (string)jd[s];
-              textDict[s] = s3;
+              textDict[s] = (string)jd[s];
             } else {
               Debug.Log("error json not find this appname---" + packetid);
             }
@@ -83,8 +81,7 @@ namespace ObdaZa {
       // BuildSupport folder to exist already and overwrites any earlier file.
       string path = "BuildSupport/httpconfig.json";
       WebConfig webconfig = new WebConfig();
-      string text = string.Empty;
-      text += JsonMapper.ToJson(webconfig);
+      string text = JsonMapper.ToJson(webconfig);
       using (FileStream file = File.Create(path)) {
         byte[] buff = System.Text.Encoding.UTF8.GetBytes(text);
         file.Write(buff, 0, buff.Length);
@@ -94,8 +91,7 @@ namespace ObdaZa {
     public static void saveExtConfigToJson() {
       string path = "BuildSupport/extconfig.json";
       ExtConfig extconfig = new ExtConfig();
-      string text = string.Empty;
-      text += JsonMapper.ToJson(extconfig);
+      string text = JsonMapper.ToJson(extconfig);
       using (FileStream file = File.Create(path)) {
         byte[] buff = System.Text.Encoding.UTF8.GetBytes(text);
         file.Write(buff, 0, buff.Length);
